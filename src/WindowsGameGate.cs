@@ -1,0 +1,46 @@
+using System.Diagnostics;
+
+namespace VelriFen.Setup;
+
+/// <summary>The Windows FiveM probe: any process named FiveM or FXServer (masterplan section 6.4). The
+/// name match is pure and tested; this class only runs Process.GetProcesses and disposes each entry.</summary>
+internal sealed class WindowsGameGate : VelriFen.Setup.Core.IGameGate
+{
+    /// <inheritdoc />
+    public bool IsFiveMRunning()
+    {
+        Process[] all;
+        try
+        {
+            all = Process.GetProcesses();
+        }
+        catch
+        {
+            // If the process list cannot be read, the answer is "not running" rather than an
+            // error.
+            return false;
+        }
+
+        try
+        {
+            foreach (var p in all)
+            {
+                if (VelriFen.Setup.Core.FiveMFocusMute.IsFiveMProcessName(p.ProcessName))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+        finally
+        {
+            // Every process in the snapshot holds a handle, so all are disposed, including those
+            // after an early match.
+            foreach (var p in all)
+            {
+                p.Dispose();
+            }
+        }
+    }
+}
