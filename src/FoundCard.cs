@@ -42,7 +42,7 @@ internal sealed class FoundCard : Control
         // whole effect rather than continuing from where it was.
         _scale = 0.94f;
         _alpha = 0f;
-        var start = Environment.TickCount64;
+        var start = Environment.TickCount;
         // A pop before the last one settles replaces its timer, so two tick handlers never write
         // _scale and _alpha at once.
         _timer?.Stop();
@@ -53,7 +53,7 @@ internal sealed class FoundCard : Control
             // Progress is real elapsed time over the duration, clamped to 0..1, so a late tick
             // jumps ahead instead of stretching the pop; with 260 ms, 130 ms elapsed gives t =
             // 0.5.
-            float t = Math.Clamp((Environment.TickCount64 - start) / (float)Ui.AnimationDuration(260), 0f, 1f);
+            float t = Math.Min(Math.Max((Environment.TickCount - start) / (float)Ui.AnimationDuration(260), 0f), 1f);
             float e = Ui.EaseOut(t);
             // Scale goes from 0.94 at e = 0 to 1.0 at e = 1; at e = 0.5 it is 0.97.
             _scale = 0.94f + 0.06f * e;
@@ -93,7 +93,7 @@ internal sealed class FoundCard : Control
         int w = Math.Max(8, (int)((Width - 8) * _scale));
         int h = Math.Max(8, (int)((Height - 8) * _scale));
         var r = new Rectangle((Width - w) / 2, (Height - h) / 2, w, h);
-        int alpha = (int)(Math.Clamp(_alpha, 0f, 1f) * 255);
+        int alpha = (int)(Math.Min(Math.Max(_alpha, 0f), 1f) * 255);
 
         // A soft expanding ring behind the card while it pops.
         if (_alpha < 0.85f)

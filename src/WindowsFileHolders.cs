@@ -28,7 +28,7 @@ internal sealed class WindowsFileHolders : VelriFen.Setup.Core.IFileHolders
         try
         {
             var files = new[] { path };
-            if (RmRegisterResources(session, 1, files, 0, nint.Zero, 0, null) != 0)
+            if (RmRegisterResources(session, 1, files, 0, IntPtr.Zero, 0, null) != 0)
             {
                 return names;
             }
