@@ -1,8 +1,8 @@
 namespace VelriFen.Setup;
 
 /// <summary>The WatchObs celebration: a capsule that pops in with a spring once the watcher finds a recorder.
-/// It reads the watcher's `recorder-found` as an achievement, not a log line (masterplan section 11,
-/// Milestone 26). Self-owned mini timer drives it; no animator/spring library (section 17).</summary>
+/// It reads the watcher's `recorder-found` as an achievement, not a log line.
+/// Self-owned mini timer drives it; no animator/spring library.</summary>
 /// <remarks>
 /// WHY self-timed: the effect must run while the panel repaints for other reasons, and registering it on
 /// the panel coordinator would tie a one-off celebration to the steady shell lifecycle. A private timer

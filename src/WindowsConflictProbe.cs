@@ -3,7 +3,7 @@ using Microsoft.Win32;
 namespace VelriFen.Setup;
 
 /// <summary>
-/// The two common white-check causes, read on Windows (design doc, Requirement 10): instant-replay
+/// The two common white-check causes, read on Windows: instant-replay
 /// signals and the Windows Game DVR switches. Both are read-only and only shape the screen 4 diagnostic.
 /// </summary>
 internal sealed class WindowsConflictProbe : VelriFen.Setup.Core.IConflictProbe

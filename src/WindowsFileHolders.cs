@@ -4,8 +4,8 @@ using System.Runtime.InteropServices.ComTypes;
 
 namespace VelriFen.Setup;
 
-/// <summary>The Windows Restart Manager (design doc, Milestone 22): asks which processes hold one file
-/// open so the installer says "a helper is using this file", naming the helper (masterplan section 11).
+/// <summary>The Windows Restart Manager: asks which processes hold one file
+/// open so the installer says "a helper is using this file", naming the helper.
 /// Restart Manager is the documented mechanism for exactly this question.</summary>
 internal sealed class WindowsFileHolders : VelriFen.Setup.Core.IFileHolders
 {

@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace VelriFen.Setup;
 
-/// <summary>The Windows FiveM probe: any process named FiveM or FXServer (masterplan section 6.4). The
+/// <summary>The Windows FiveM probe: any process named FiveM or FXServer. The
 /// name match is pure and tested; this class only runs Process.GetProcesses and disposes each entry.</summary>
 internal sealed class WindowsGameGate : VelriFen.Setup.Core.IGameGate
 {

@@ -1,10 +1,10 @@
 namespace VelriFen.Setup;
 
 /// <summary>
-/// The Windows recorder GPU heuristic (design doc, Requirement 9): presence of the vendor runtime or
+/// The Windows recorder GPU heuristic: presence of the vendor runtime or
 /// directory, checked in the order NVIDIA, Intel, AMD. It is a starting point that the demo's
 /// probe result overrides; the manifest is built with every candidate regardless, so a wrong guess here
-/// never trips validation (task 12).
+/// never trips validation.
 /// </summary>
 internal sealed class WindowsGpuProbe : VelriFen.Setup.Core.IGpuProbe
 {

@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace VelriFen.Setup;
 
-/// <summary>The Windows OBS probe: obs64 or obs32 by process name (masterplan section 6.4).</summary>
+/// <summary>The Windows OBS probe: obs64 or obs32 by process name.</summary>
 internal sealed class WindowsProcessGate : VelriFen.Setup.Core.IProcessGate
 {
     /// <inheritdoc />
