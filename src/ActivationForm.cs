@@ -1,12 +1,14 @@
+using VelriFen.Setup.Core;
+
 namespace VelriFen.Setup;
 
 /// <summary>Asks for a licence key and hands it to the licence server; re-sync waits behind it.</summary>
 sealed class ActivationForm : Form
 {
-    readonly VelriFen.Setup.Core.SetupService _service;
+    readonly SetupService _service;
     readonly TextBox _key = new();
 
-    ActivationForm(VelriFen.Setup.Core.SetupService service)
+    ActivationForm(SetupService service)
     {
         _service = service;
         Text = "Activate re-sync"; StartPosition = FormStartPosition.CenterParent;
@@ -23,7 +25,7 @@ sealed class ActivationForm : Form
     }
 
     /// <summary>Returns at once when activated; else asks for a key in a modal dialog over owner.</summary>
-    public static void Ensure(VelriFen.Setup.Core.SetupService service, Form owner)
+    public static void Ensure(SetupService service, Form owner)
     {
         if (service.License().Activated) return;
         using var form = new ActivationForm(service);

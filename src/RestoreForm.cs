@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using VelriFen.Setup.Core;
 
 namespace VelriFen.Setup;
 
@@ -10,12 +11,12 @@ namespace VelriFen.Setup;
 /// </summary>
 sealed class RestoreForm : Form
 {
-    readonly VelriFen.Setup.Core.SetupService _service;
+    readonly SetupService _service;
     readonly ListBox _list = new();
     readonly CheckBox _confirm = new();
     readonly CheckBox _watch = new();
-    readonly List<VelriFen.Setup.Core.BackupSummary> _items = new();
-    public RestoreForm(VelriFen.Setup.Core.SetupService service)
+    readonly List<BackupSummary> _items = new();
+    public RestoreForm(SetupService service)
     {
         _service = service;
         Text = "Restore a backup"; StartPosition = FormStartPosition.CenterParent;

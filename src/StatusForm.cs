@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using VelriFen.Setup.Core;
 
 namespace VelriFen.Setup;
 
@@ -10,10 +11,10 @@ namespace VelriFen.Setup;
 /// </summary>
 sealed class StatusForm : Form
 {
-    readonly VelriFen.Setup.Core.SetupService _service;
+    readonly SetupService _service;
     readonly Label _body;
     bool _allowClose;
-    public StatusForm(VelriFen.Setup.Core.SetupService service)
+    public StatusForm(SetupService service)
     {
         _service = service;
         Text = "VelriFen Configurator";
@@ -63,7 +64,7 @@ sealed class StatusForm : Form
     {
         var m = _service.ReadMatch();
         // Ok shows in accent, Notify in amber, and any other level in red.
-        var c = m.Level switch { VelriFen.Setup.Core.MatchLevel.Ok => Ui.Accent, VelriFen.Setup.Core.MatchLevel.Notify => Ui.Amber, _ => Ui.Red };
+        var c = m.Level switch { MatchLevel.Ok => Ui.Accent, MatchLevel.Notify => Ui.Amber, _ => Ui.Red };
         _body.ForeColor = c;
         _body.Text = m.Summary + Environment.NewLine + Environment.NewLine
             + "Recorder: " + (m.RecorderPath ?? "—") + Environment.NewLine

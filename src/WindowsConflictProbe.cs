@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using VelriFen.Setup.Core;
 
 namespace VelriFen.Setup;
 
@@ -6,14 +7,14 @@ namespace VelriFen.Setup;
 /// The two common white-check causes, read on Windows: instant-replay
 /// signals and the Windows Game DVR switches. Both are read-only and only shape the screen 4 diagnostic.
 /// </summary>
-internal sealed class WindowsConflictProbe : VelriFen.Setup.Core.IConflictProbe
+internal sealed class WindowsConflictProbe : IConflictProbe
 {
     /// <summary>The roots; only the local app data path is read.</summary>
-    private readonly VelriFen.Setup.Core.SetupRoots _roots;
+    private readonly SetupRoots _roots;
 
     /// <summary>Creates the probe.</summary>
     /// <param name="roots">The host's install roots.</param>
-    public WindowsConflictProbe(VelriFen.Setup.Core.SetupRoots roots)
+    public WindowsConflictProbe(SetupRoots roots)
     {
         _roots = roots;
     }
@@ -22,12 +23,12 @@ internal sealed class WindowsConflictProbe : VelriFen.Setup.Core.IConflictProbe
     /// Combines the instant-replay signals (local app data and the ShadowPlay registry) with the
     /// Game DVR switches into the diagnostic report.
     /// </summary>
-    public VelriFen.Setup.Core.ConflictReport Probe()
+    public ConflictReport Probe()
     {
-        bool? relive = VelriFen.Setup.Core.InstantReplaySignals.Combine(
-            VelriFen.Setup.Core.InstantReplaySignals.Read(_roots.LocalAppData),
+        bool? relive = InstantReplaySignals.Combine(
+            InstantReplaySignals.Read(_roots.LocalAppData),
             ShadowPlayRegistry.Read(), relaunched: false);
-        return VelriFen.Setup.Core.ConflictCopy.FromSignals(ReadGameBar(), relive);
+        return ConflictCopy.FromSignals(ReadGameBar(), relive);
     }
 
     /// <summary>

@@ -1,13 +1,14 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using VelriFen.Setup.Core;
 
 namespace VelriFen.Setup;
 
 /// <summary>The Windows Restart Manager: asks which processes hold one file
 /// open so the installer says "a helper is using this file", naming the helper.
 /// Restart Manager is the documented mechanism for exactly this question.</summary>
-internal sealed class WindowsFileHolders : VelriFen.Setup.Core.IFileHolders
+internal sealed class WindowsFileHolders : IFileHolders
 {
     /// <summary>The shared per-process holder probe.</summary>
     public static readonly WindowsFileHolders Instance = new();

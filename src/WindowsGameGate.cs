@@ -1,10 +1,11 @@
 using System.Diagnostics;
+using VelriFen.Setup.Core;
 
 namespace VelriFen.Setup;
 
 /// <summary>The Windows FiveM probe: any process named FiveM or FXServer. The
 /// name match is pure and tested; this class only runs Process.GetProcesses and disposes each entry.</summary>
-internal sealed class WindowsGameGate : VelriFen.Setup.Core.IGameGate
+internal sealed class WindowsGameGate : IGameGate
 {
     /// <inheritdoc />
     public bool IsFiveMRunning()
@@ -25,7 +26,7 @@ internal sealed class WindowsGameGate : VelriFen.Setup.Core.IGameGate
         {
             foreach (var p in all)
             {
-                if (VelriFen.Setup.Core.FiveMFocusMute.IsFiveMProcessName(p.ProcessName))
+                if (FiveMFocusMute.IsFiveMProcessName(p.ProcessName))
                 {
                     return true;
                 }

@@ -1,3 +1,5 @@
+using VelriFen.Setup.Core;
+
 namespace VelriFen.Setup;
 
 /// <summary>
@@ -6,20 +8,20 @@ namespace VelriFen.Setup;
 /// probe result overrides; the manifest is built with every candidate regardless, so a wrong guess here
 /// never trips validation.
 /// </summary>
-internal sealed class WindowsGpuProbe : VelriFen.Setup.Core.IGpuProbe
+internal sealed class WindowsGpuProbe : IGpuProbe
 {
     /// <summary>The install roots the vendor directories are found under.</summary>
-    private readonly VelriFen.Setup.Core.SetupRoots _roots;
+    private readonly SetupRoots _roots;
 
     /// <summary>Creates the probe for the host's install roots.</summary>
     /// <param name="roots">The Program Files locations.</param>
-    public WindowsGpuProbe(VelriFen.Setup.Core.SetupRoots roots)
+    public WindowsGpuProbe(SetupRoots roots)
     {
         _roots = roots;
     }
 
     /// <inheritdoc />
-    public VelriFen.Setup.Core.GpuKind Detect()
+    public GpuKind Detect()
     {
         // A named override wins (used by the gates and by a user who knows their card).
         string? forced = Environment.GetEnvironmentVariable("VELRIFEN_GPU");
@@ -30,11 +32,11 @@ internal sealed class WindowsGpuProbe : VelriFen.Setup.Core.IGpuProbe
             // The match ignores case and surrounding spaces, so " NVENC " selects Nvidia.
             return forced.Trim().ToLowerInvariant() switch
             {
-                "nvidia" or "nvenc" => VelriFen.Setup.Core.GpuKind.Nvidia,
-                "intel" or "qsv" => VelriFen.Setup.Core.GpuKind.Intel,
-                "amd" or "amf" => VelriFen.Setup.Core.GpuKind.Amd,
-                "cpu" or "x264" or "software" => VelriFen.Setup.Core.GpuKind.Cpu,
-                _ => VelriFen.Setup.Core.GpuKind.Unknown,
+                "nvidia" or "nvenc" => GpuKind.Nvidia,
+                "intel" or "qsv" => GpuKind.Intel,
+                "amd" or "amf" => GpuKind.Amd,
+                "cpu" or "x264" or "software" => GpuKind.Cpu,
+                _ => GpuKind.Unknown,
             };
         }
 
@@ -44,22 +46,22 @@ internal sealed class WindowsGpuProbe : VelriFen.Setup.Core.IGpuProbe
         {
             // The checks stop at the first vendor found, so a machine with both NVIDIA and Intel
             // directories reports Nvidia.
-            return VelriFen.Setup.Core.GpuKind.Nvidia;
+            return GpuKind.Nvidia;
         }
 
         // Intel is looked for under both Program Files roots; AMD only under the main one.
         if (Directory.Exists(Path.Combine(_roots.ProgramFiles, "Intel"))
             || Directory.Exists(Path.Combine(_roots.ProgramFilesX86, "Intel")))
         {
-            return VelriFen.Setup.Core.GpuKind.Intel;
+            return GpuKind.Intel;
         }
 
         if (Directory.Exists(Path.Combine(_roots.ProgramFiles, "AMD")))
         {
-            return VelriFen.Setup.Core.GpuKind.Amd;
+            return GpuKind.Amd;
         }
 
         // Unknown says so plainly rather than inventing a card.
-        return VelriFen.Setup.Core.GpuKind.Unknown;
+        return GpuKind.Unknown;
     }
 }

@@ -1,9 +1,10 @@
 using System.Diagnostics;
+using VelriFen.Setup.Core;
 
 namespace VelriFen.Setup;
 
 /// <summary>The Windows OBS probe: obs64 or obs32 by process name.</summary>
-internal sealed class WindowsProcessGate : VelriFen.Setup.Core.IProcessGate
+internal sealed class WindowsProcessGate : IProcessGate
 {
     /// <inheritdoc />
     public bool IsRecorderRunning()

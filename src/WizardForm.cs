@@ -1,3 +1,5 @@
+using VelriFen.Setup.Core;
+
 namespace VelriFen.Setup;
 
 /// <summary>
@@ -6,7 +8,7 @@ namespace VelriFen.Setup;
 /// </summary>
 sealed class WizardForm : Form
 {
-    readonly VelriFen.Setup.Core.SetupService _service;
+    readonly SetupService _service;
     readonly Label _title = Ui.Label("", Ui.TitleFont, Ui.Text);
     readonly Label _body = Ui.Label("", Ui.BodyFont, Ui.Text);
     readonly TextBox _folder = new();
@@ -17,7 +19,7 @@ sealed class WizardForm : Form
     int _screen;
     bool _setUp;
 
-    public WizardForm(VelriFen.Setup.Core.SetupService service, Form? owner)
+    public WizardForm(SetupService service, Form? owner)
     {
         _service = service;
         Text = "Set up clips";
