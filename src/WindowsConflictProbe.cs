@@ -25,10 +25,10 @@ internal sealed class WindowsConflictProbe : IConflictProbe
     /// </summary>
     public ConflictReport Probe()
     {
-        bool? relive = InstantReplaySignals.Combine(
+        bool? instantReplay = InstantReplaySignals.Combine(
             InstantReplaySignals.Read(_roots.LocalAppData),
             ShadowPlayRegistry.Read(), relaunched: false);
-        return ConflictCopy.FromSignals(ReadGameBar(), relive);
+        return ConflictCopy.FromSignals(ReadGameBar(), instantReplay);
     }
 
     /// <summary>
