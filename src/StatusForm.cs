@@ -64,8 +64,7 @@ sealed class StatusForm : Form
     {
         var m = _service.ReadMatch();
         // Ok shows in accent, Notify in amber, and any other level in red.
-        var c = m.Level switch { MatchLevel.Ok => Ui.Accent, MatchLevel.Notify => Ui.Amber, _ => Ui.Red };
-        _body.ForeColor = c;
+        _body.ForeColor = m.Level switch { MatchLevel.Ok => Ui.Accent, MatchLevel.Notify => Ui.Amber, _ => Ui.Red };
         _body.Text = m.Summary + Environment.NewLine + Environment.NewLine
             + "Recorder: " + (m.RecorderPath ?? "—") + Environment.NewLine
             + "Testicle watch: " + (string.IsNullOrEmpty(m.WatchPath) ? "—" : m.WatchPath) + Environment.NewLine

@@ -28,8 +28,7 @@ internal sealed class WindowsFileHolders : IFileHolders
         // Once a session is open, the finally ends it on every exit path, early returns included.
         try
         {
-            var files = new[] { path };
-            if (RmRegisterResources(session, 1, files, 0, IntPtr.Zero, 0, null) != 0)
+            if (RmRegisterResources(session, 1, new[] { path }, 0, IntPtr.Zero, 0, null) != 0)
             {
                 return names;
             }
@@ -127,7 +126,7 @@ internal sealed class WindowsFileHolders : IFileHolders
 
     /// <summary>Registers the files whose holders are asked about.</summary>
     [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
-    private static extern int RmRegisterResources(uint session, uint files, string[] fileNames, uint applications, nint applicationInfo, uint services, string[]? serviceNames);
+    private static extern int RmRegisterResources(uint session, uint files, string[] fileNames, uint applications, IntPtr applicationInfo, uint services, string[]? serviceNames);
 
     /// <summary>Reads the holder list for the registered resources.</summary>
     [DllImport("rstrtmgr.dll")]
